@@ -1109,7 +1109,9 @@ namespace EcBaseTool
             TextBox tb = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                                        Font = T.Mono, Dock = DockStyle.Fill, Text = draft, AcceptsTab = true,
                                        AcceptsReturn = true };
-            Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = U.S(44), BackColor = T.Bg };
+            // The panel takes the dialog width before the right-anchored buttons are added, so they keep
+            // their places when it docks.
+            Panel bottom = new Panel { Dock = DockStyle.Bottom, Width = dlg.ClientSize.Width, Height = U.S(44), BackColor = T.Bg };
             FlatBtn bsave = new FlatBtn("保存到文件", 1, false);
             FlatBtn bapply = new FlatBtn("应用到预览", 0, false);
             FlatBtn bcancel = new FlatBtn("取消", 0, false);
