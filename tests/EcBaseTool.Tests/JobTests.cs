@@ -133,32 +133,43 @@ namespace EcBaseTool.Tests
             Assert.Equal(Three, Out("three.xml"));
         }
 
-        [Fact]
-        public void SourceDialogAppliesTheDraft()
+        const string Mark = "<!-- SRCEDIT_MARK -->\r\n\t</EMUS>";
+
+        // 打开源码编辑对话框，在草稿里加标记，再按 finish 结束对话框
+        string SourceEdit(Action<Form> finish)
         {
             string p = Sample();
-            string s = Run(f =>
+            return Run(f =>
             {
                 f.LoadXml(p);
                 Click(f, "源码编辑");
                 Form dlg = f.OwnedForms[0];
-                TextBox tb = null;
-                foreach (Control c in dlg.Controls) foreach (Control d in c.Controls) if (d is TextBox) tb = (TextBox)d;
-                tb.Text = tb.Text.Replace("</EMUS>", "<!-- SRCEDIT_MARK -->\r\n\t</EMUS>");
-                Control apply = Find(dlg, "应用到预览");
-                Assert.True(apply.Parent.ClientRectangle.Contains(apply.Bounds));
-                ((Button)apply).PerformClick();
+                foreach (Control c in dlg.Controls) foreach (Control d in c.Controls)
+                    if (d is TextBox) d.Text = d.Text.Replace("\t</EMUS>", Mark);
+                finish(dlg);
             }, "--export", OutDir);
-            Assert.Contains("pvHead=MARK", s);
-            Assert.Contains("<!-- SRCEDIT_MARK -->\r\n\t</EMUS>", Out("three.xml"));
         }
 
         [Fact]
-        public void SourceDialogClosedByTitleBarKeepsAValidDraft()
+        public void SourceDialogAppliesTheDraft()
         {
-            string s = Run(null, "--sample", Sample(), "--do", "srcxclose;undo;srcxclose", "--export", OutDir);
-            Assert.StartsWith("entries=3 ", s);
-            Assert.Contains("<!-- SRCEDIT_MARK -->\r\n</EMUS>", Out("three.xml"));
+            string s = SourceEdit(dlg =>
+            {
+                Control apply = Find(dlg, "应用到预览");
+                Assert.True(apply.Parent.ClientRectangle.Contains(apply.Bounds));
+                ((Button)apply).PerformClick();
+            });
+            Assert.Contains("pvHead=MARK", s);
+            Assert.Contains(Mark, Out("three.xml"));
+        }
+
+        [Fact]
+        public void SourceDialogClosedByTitleBarKeepsTheDraftAndCancelDropsIt()
+        {
+            SourceEdit(dlg => dlg.Close());
+            Assert.Contains(Mark, Out("three.xml"));
+            SourceEdit(dlg => Click(dlg, "取消"));
+            Assert.Equal(Three, Out("three.xml"));
         }
 
         [Fact]
