@@ -29,7 +29,7 @@ namespace EcBaseTool.Tests
         public void Dispose() { Directory.Delete(dir, true); }
 
         protected string Write(string name, byte[] data) { string p = Path.Combine(dir, name); File.WriteAllBytes(p, data); return p; }
-        protected string Sample(string name = "three.xml") { return Write(name, Encoding.UTF8.GetBytes(Three)); }
+        protected string Sample() { return Write("three.xml", Encoding.UTF8.GetBytes(Three)); }
         protected string Out(string name) { return Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(OutDir, name))); }
 
         // 与 Program.Main 带参启动相同：验证模式，窗口显示后执行参数，再取 DumpState
