@@ -15,7 +15,7 @@ namespace EcBaseTool
             public float Scale;
         }
 
-        static string FilePath
+        internal static string FilePath
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EcBaseTool", "prefs.ini"); }
         }

@@ -7,7 +7,7 @@ namespace EcBaseTool.Tests
     // 用户本机的窗口存档在测试前后保持原样
     public class PrefsTests : IDisposable
     {
-        static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EcBaseTool", "prefs.ini");
+        static readonly string FilePath = Prefs.FilePath;
         readonly byte[] userFile = File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
 
         public void Dispose()
