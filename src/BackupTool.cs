@@ -409,7 +409,7 @@ static class TextCodec {
     /// <summary>
     /// If code page 936 is unavailable, the system ANSI code page is used.
     /// </summary>
-    public static Encoding Gbk { get { try { return Encoding.GetEncoding(936); } catch { return Encoding.Default; } } }
+    public static Encoding Gbk { get { try { return Encoding.GetEncoding(936, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback); } catch { return Encoding.Default; } } }
     public class Decoded { public string Text; public bool Gbk; }
     public static Decoded BytesToText(byte[] bytes) {
         try {

@@ -796,7 +796,7 @@ namespace EcBaseTool
         // 新增待写入那一行（mode 1）：替换靶=同 Check 的既有行号
         void SetPending(FormData f, int mode, int replaceIdx)
         {
-            if (mode != 1) { list.HasPending = false; return; }           // 不完整/编辑中置空；完整新增才显示
+            if (mode != 1) { list.HasPending = false; list.PendReplace = -1; return; }           // 不完整/编辑中置空；完整新增才显示
             var ds = new List<string>();
             for (int i = 0; i < f.Rows.Count; i++) if (!ds.Contains(f.RowGroups[i])) ds.Add(f.RowGroups[i]);
             if (!list.HasPending) wantScrollPending = true;      // 仅首次从无到有才滚（连输勿反复跳底）

@@ -219,6 +219,7 @@ namespace EcBaseTool.Tests
         {
             string s = Run(null, "--sample", Sample(), "--do", "chk:55667788;name:B2;ver:9;addr:0:[+20];size:0:10;commit", "--export", OutDir);
             Assert.StartsWith("entries=3 ", s);
+            Assert.Contains("addBtn=10:＋ 添加这条记录", s);
             string x = Out("three.xml");
             Assert.DoesNotContain("Name=\"Beta\"", x);
             Assert.True(x.IndexOf("Name=\"B2\" CHECK=\"55667788\"") < x.IndexOf("Name=\"Gamma\""));
@@ -244,6 +245,10 @@ namespace EcBaseTool.Tests
             string gbk = Write("g.xml", TextCodec.Gbk.GetBytes(Three));
             Run(null, "--sample", gbk, "--do", "sel:1;ver:8;save");
             Assert.Equal(TextCodec.Gbk.GetBytes(Three.Replace("Ver=\"2.0\" Author", "Ver=\"8\" Author")), File.ReadAllBytes(gbk));
+
+            // GBK 表示不了的字符：退回 UTF-8，字符保留
+            Run(null, "--sample", gbk, "--do", "sel:0;name:阿尔法😀;save");
+            Assert.Contains("Name=\"阿尔法😀\"", Encoding.UTF8.GetString(File.ReadAllBytes(gbk)));
         }
 
         [Fact]
