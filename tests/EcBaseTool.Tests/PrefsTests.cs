@@ -30,6 +30,7 @@ namespace EcBaseTool.Tests
         {
             if (File.Exists(FilePath)) File.Delete(FilePath);
             Assert.False(Prefs.Load().HasBounds);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllText(FilePath, "X=oops\n");
             Assert.False(Prefs.Load().HasBounds);
         }
