@@ -60,12 +60,17 @@ namespace EcBaseTool.Tests
             return null;
         }
 
+        // 空白模板、无条目、未载入文件
+        static void AssertBlank(string s)
+        {
+            Assert.StartsWith("entries=0 mode=0 rt=1 xml=" + Encoding.ASCII.GetByteCount(EcXml.EmptyTemplate) + " ", s);
+            Assert.Contains("src=-", s);
+        }
+
         [Fact]
         public void StartsWithNoEntriesAndTheBlankTemplate()
         {
-            string s = Run(null);
-            Assert.StartsWith("entries=0 mode=0 rt=1 xml=" + Encoding.ASCII.GetByteCount(EcXml.EmptyTemplate) + " ", s);
-            Assert.Contains("src=-", s);
+            AssertBlank(Run(null));
         }
 
         [Fact]
@@ -199,9 +204,7 @@ namespace EcBaseTool.Tests
         [Fact]
         public void ClearGoesBackToTheBlankTemplate()
         {
-            string s = Run(f => { f.LoadXml(Sample()); Click(f, "清空"); });
-            Assert.StartsWith("entries=0 mode=0 rt=1 xml=" + Encoding.ASCII.GetByteCount(EcXml.EmptyTemplate) + " ", s);
-            Assert.Contains("src=-", s);
+            AssertBlank(Run(f => { f.LoadXml(Sample()); Click(f, "清空"); }));
         }
 
         [Fact]
