@@ -45,7 +45,7 @@ class PreviewBox : Panel {
 
     public void SetText(string text, int mode, int focusLine = -1) {
         string s = text ?? "";
-        bool changed = !string.Equals(rtb.Text, s, StringComparison.Ordinal);
+        bool changed = !string.Equals(rtb.Text.Replace("\r\n", "\n"), s.Replace("\r\n", "\n"), StringComparison.Ordinal);
         // With unchanged text and KeepView there is nothing to redo, because the highlighting from
         // the last call still stands.
         if (!changed && focusLine == KeepView) return;

@@ -286,14 +286,14 @@ namespace EcBaseTool
             if (barDrag)
             {
                 Rectangle th = ThumbRect();
-                int track = Height - U.S(4) - th.Height;
+                int track = Height - U.S(6) - th.Height;
                 int m = MaxScroll;
                 if (track > 0 && m > 0 && !th.IsEmpty)
                 {
                     // Subtracting barGrabY keeps the point where the thumb was grabbed under the
                     // cursor. The thumb top maps linearly onto 0..MaxScroll; m=260, track=110 and
                     // y=55 give 130.
-                    int y = e.Y - barGrabY - U.S(2);
+                    int y = e.Y - barGrabY - U.S(3);
                     if (y < 0) y = 0;
                     if (y > track) y = track;
                     scroll = (int)((long)m * y / track);

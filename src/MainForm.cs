@@ -719,7 +719,8 @@ namespace EcBaseTool
             string warn = null;
             if (editingIndex >= 0 && editingIndex < entries.Count)
             {
-                try { outt = BuildEdited(f); mode = 2; }
+                mode = 2;
+                try { outt = BuildEdited(f); }
                 catch (Exception ex) { warn = ex.Message; }
             }
             else if (EcXml.FormIsEmpty(f))

@@ -114,6 +114,11 @@ namespace EcBaseTool.Tests
             Assert.Contains("editIdx=1 ", s);
             Assert.Contains("dirty=0", s);
             Assert.Equal(Three.Replace("Ver=\"2.0\" Author", "Ver=\"7.7\" Author"), File.ReadAllText(p));
+
+            // 改旧条目时清空 CHECK：仍在编辑，列表不多出一行待添加（三行放得下，无滚动条）
+            s = Run(null, "--sample", p, "--do", "sel:0;chk:");
+            Assert.Contains("scrollMax=0 thumb=none ", s);
+            Assert.Contains("editIdx=0 ", s);
         }
 
         [Fact]
