@@ -113,8 +113,8 @@ static class EmuCodec {
     public static byte[] Build(byte[] xml) {
         byte[] zs = ZlibStored(xml);
         byte[] core = new byte[8 + zs.Length];
-        BitConverter32(core, 0, (uint)xml.Length);
-        BitConverter32(core, 4, (uint)zs.Length);
+        Write32(core, 0, (uint)xml.Length);
+        Write32(core, 4, (uint)zs.Length);
         Buffer.BlockCopy(zs, 0, core, 8, zs.Length);
         // The CRC covers the 8-byte length prefix plus the unscrambled zlib stream, not the
         // written file. Decode rebuilds this same core to check it.
@@ -124,16 +124,16 @@ static class EmuCodec {
         byte key = (byte)((crc >> 8) & 0xFF);
         byte[] o = new byte[16 + zs.Length];
         o[0] = 0x45; o[1] = 0x4D; o[2] = 0x55; o[3] = 0x21; // "EMU!"
-        BitConverter32(o, 4, crc);
+        Write32(o, 4, crc);
         // Both lengths are masked with the CRC; 0x21554D45 is "EMU!" read as a little-endian word.
         // Decode never reads these two words.
-        BitConverter32(o, 8, ((uint)xml.Length ^ 0x21554D45) ^ crc);
-        BitConverter32(o, 12, ~((uint)zs.Length ^ crc));
+        Write32(o, 8, ((uint)xml.Length ^ 0x21554D45) ^ crc);
+        Write32(o, 12, ~((uint)zs.Length ^ crc));
         for (int i = 0; i < zs.Length; i++) o[16 + i] = (byte)(zs[i] ^ key);
         return o;
     }
 
-    static void BitConverter32(byte[] buf, int at, uint v) {
+    static void Write32(byte[] buf, int at, uint v) {
         buf[at] = (byte)(v & 0xFF); buf[at + 1] = (byte)((v >> 8) & 0xFF);
         buf[at + 2] = (byte)((v >> 16) & 0xFF); buf[at + 3] = (byte)((v >> 24) & 0xFF);
     }
@@ -162,7 +162,7 @@ static class EmuCodec {
         // 先按存储型 deflate 块直接读取；遇到压缩块时改用 DeflateStream
         List<byte[]> raw = new List<byte[]>();
         int p = 2, total = 0;
-        bool needLzma = false;
+        bool needInflate = false;
         byte[] xml = null;
         // The loop stops before the last 4 bytes, which hold the Adler-32 trailer.
         while (p < z.Length - 4) {
@@ -170,7 +170,7 @@ static class EmuCodec {
             int btype = (hdr >> 1) & 3;
             // A compressed block anywhere discards the stored blocks read so far, and
             // DeflateStream then decodes the whole stream from the start.
-            if (btype != 0) { needLzma = true; break; }
+            if (btype != 0) { needInflate = true; break; }
             if (p + 4 > z.Length - 4) throw new Exception(".EMU 数据块不完整");
             int len = z[p] | (z[p + 1] << 8);
             int nlen = z[p + 2] | (z[p + 3] << 8);
@@ -183,7 +183,7 @@ static class EmuCodec {
             total += len; p += len;
             if ((hdr & 1) != 0) break;
         }
-        if (needLzma) {
+        if (needInflate) {
             // 动态/固定哈夫曼块：借助 .NET 自带的 DeflateStream 解码
             using (DeflateStream ds = new DeflateStream(new MemoryStream(z, 2, z.Length - 6), CompressionMode.Decompress)) {
                 using (MemoryStream ms = new MemoryStream()) {
@@ -202,8 +202,8 @@ static class EmuCodec {
         // The core is rebuilt from the decoded length and the unscrambled stream so its CRC
         // matches what Build computed. A mismatch is only reported in CrcOk and never thrown.
         byte[] core = new byte[8 + z.Length];
-        BitConverter32(core, 0, (uint)xml.Length);
-        BitConverter32(core, 4, (uint)z.Length);
+        Write32(core, 0, (uint)xml.Length);
+        Write32(core, 4, (uint)z.Length);
         Buffer.BlockCopy(z, 0, core, 8, z.Length);
         bool crc = EcCrc(core) == headerCrc;
         return new Decoded {
