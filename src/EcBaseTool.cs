@@ -10,7 +10,7 @@ namespace EcBaseTool
     /// Scale multiplies design pixels with rounding; at Scale 1.5, S(46)=69. R scales all four
     /// values independently.
     /// </summary>
-    internal static class U
+    internal static class Dpi
     {
         public static float Scale = 1f;
         public static int S(int v) { return (int)Math.Round(v * Scale); }
@@ -41,7 +41,7 @@ namespace EcBaseTool
         /// </summary>
         public int PendReplace = -1;               // 决定确认按钮的文案（添加/应用替换）
 
-        private int RowH { get { return U.S(46); } }
+        private int RowH { get { return Dpi.S(46); } }
         private int scroll;
         private int hover = -1;
         private bool hoverDel, hoverGo, hoverNo;
@@ -64,7 +64,7 @@ namespace EcBaseTool
         /// The 4 extra pixels leave a gap under the last row. For example, 5 rows of 46 (230) in a
         /// 200-px control give 34.
         /// </summary>
-        private int MaxScroll { get { return Math.Max(0, Count * RowH - Height + U.S(4)); } }
+        private int MaxScroll { get { return Math.Max(0, Count * RowH - Height + Dpi.S(4)); } }
 
         private void ClampScroll()
         {
@@ -81,13 +81,13 @@ namespace EcBaseTool
             // long cast keeps the products from overflowing.
             int total = Count * RowH;
             if (total <= Height) return Rectangle.Empty;
-            int track = Height - U.S(6);
+            int track = Height - Dpi.S(6);
             int thumb = (int)((long)track * Height / total);
-            if (thumb < U.S(26)) thumb = U.S(26);
+            if (thumb < Dpi.S(26)) thumb = Dpi.S(26);
             if (thumb > track) thumb = track;
             int m = MaxScroll;
-            int y = U.S(3) + (m <= 0 ? 0 : (int)((long)(track - thumb) * scroll / m));
-            return new Rectangle(Width - U.S(9), y, U.S(6), thumb);
+            int y = Dpi.S(3) + (m <= 0 ? 0 : (int)((long)(track - thumb) * scroll / m));
+            return new Rectangle(Width - Dpi.S(9), y, Dpi.S(6), thumb);
         }
         /// <summary>
         /// The hit strip is 14 px wide and full height, wider than the 6-px thumb. It is empty
@@ -97,7 +97,7 @@ namespace EcBaseTool
         {
             Rectangle th = ThumbRect();
             return th.IsEmpty ? Rectangle.Empty
-                : new Rectangle(Width - U.S(14), 0, U.S(14), Height);
+                : new Rectangle(Width - Dpi.S(14), 0, Dpi.S(14), Height);
         }
 
         // 让某条确保可见；idx>=Count 时取最后一条
@@ -125,7 +125,7 @@ namespace EcBaseTool
             int rh = RowH;
             int top = wantRow * rh, bot = top + rh;
             if (top < scroll) scroll = top;
-            else if (bot > scroll + Height - U.S(2)) scroll = bot - Height + U.S(2);
+            else if (bot > scroll + Height - Dpi.S(2)) scroll = bot - Height + Dpi.S(2);
             ClampScroll();
             wantRow = -1;
         }
@@ -151,25 +151,25 @@ namespace EcBaseTool
                 // EditIndex applies only to committed rows.
                 bool editing = !pend && i == EditIndex;
                 Rectangle row = new Rectangle(0, y, Width, rh - 1);
-                if (editing) using (SolidBrush b = new SolidBrush(T.RowEdit)) g.FillRectangle(b, row);
-                else if (i == hover) using (SolidBrush b = new SolidBrush(T.RowHover)) g.FillRectangle(b, row);
+                if (editing) using (SolidBrush b = new SolidBrush(Theme.RowEdit)) g.FillRectangle(b, row);
+                else if (i == hover) using (SolidBrush b = new SolidBrush(Theme.RowHover)) g.FillRectangle(b, row);
                 else if (pend) using (SolidBrush b = new SolidBrush(Color.FromArgb(242, 251, 245))) g.FillRectangle(b, row);
                 if (editing)
-                    using (SolidBrush b = new SolidBrush(T.Accent))
-                        g.FillRectangle(b, new Rectangle(0, y + 6, U.S(3), rh - 13));
+                    using (SolidBrush b = new SolidBrush(Theme.Accent))
+                        g.FillRectangle(b, new Rectangle(0, y + 6, Dpi.S(3), rh - 13));
                 using (Pen p = new Pen(Color.FromArgb(240, 243, 248)))
-                    g.DrawLine(p, U.S(8), y + rh - 1, Width - U.S(8), y + rh - 1);
+                    g.DrawLine(p, Dpi.S(8), y + rh - 1, Width - Dpi.S(8), y + rh - 1);
 
                 // 拖拽手柄
                 using (SolidBrush hb = new SolidBrush(Color.FromArgb(203, 210, 222)))
                     for (int d = 0; d < 3; d++)
                     {
-                        int yy = y + rh / 2 - U.S(7) + d * U.S(7);
-                        g.FillEllipse(hb, U.S(12), yy, U.S(3), U.S(3));
-                        g.FillEllipse(hb, U.S(17), yy, U.S(3), U.S(3));
+                        int yy = y + rh / 2 - Dpi.S(7) + d * Dpi.S(7);
+                        g.FillEllipse(hb, Dpi.S(12), yy, Dpi.S(3), Dpi.S(3));
+                        g.FillEllipse(hb, Dpi.S(17), yy, Dpi.S(3), Dpi.S(3));
                     }
 
-                Color title = T.TextColor, sub = T.Muted;
+                Color title = Theme.TextColor, sub = Theme.Muted;
                 string name, meta;
                 if (pend) { name = PendName.Length > 0 ? PendName : "（未填 Name）"; meta = PendMeta; }
                 else
@@ -183,36 +183,36 @@ namespace EcBaseTool
                     string ts = tags.Count > 0 ? string.Join(" / ", tags.ToArray()) : "—";
                     meta = en.Check + "   " + ts + " · " + n + " BASE";
                 }
-                int textX = U.S(30);
+                int textX = Dpi.S(30);
                 // Pending text stops 10 px before the Commit button, whose width follows its
                 // label. The text width is never below 60.
-                int textW = (pend ? CommitRect(y).Left - U.S(10) : Width - U.S(70)) - textX;
-                if (textW < U.S(60)) textW = U.S(60);
-                Rectangle t1 = new Rectangle(textX, y + U.S(6), textW, U.S(20));
-                Rectangle t2 = new Rectangle(textX, y + U.S(26), textW, U.S(18));
-                TextRenderer.DrawText(g, T.Short(name, 42), T.Bold, t1, title,
+                int textW = (pend ? CommitRect(y).Left - Dpi.S(10) : Width - Dpi.S(70)) - textX;
+                if (textW < Dpi.S(60)) textW = Dpi.S(60);
+                Rectangle t1 = new Rectangle(textX, y + Dpi.S(6), textW, Dpi.S(20));
+                Rectangle t2 = new Rectangle(textX, y + Dpi.S(26), textW, Dpi.S(18));
+                TextRenderer.DrawText(g, Theme.Short(name, 42), Theme.Bold, t1, title,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(g, T.Short(meta, 70), T.Small, t2, sub,
+                TextRenderer.DrawText(g, Theme.Short(meta, 70), Theme.Small, t2, sub,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
                 if (pend)
                 {
                     Rectangle cm = CommitRect(y), cn = CancelRect(y);
-                    using (GraphicsPath pth = T.Round(cm, 5))
-                    using (SolidBrush sb = new SolidBrush(i == hover && hoverGo ? Color.FromArgb(35, 95, 205) : T.Accent))
+                    using (GraphicsPath pth = Theme.Round(cm, 5))
+                    using (SolidBrush sb = new SolidBrush(i == hover && hoverGo ? Color.FromArgb(35, 95, 205) : Theme.Accent))
                     { g.FillPath(sb, pth); }
-                    TextRenderer.DrawText(g, CommitLabel, T.Small, cm, Color.White,
+                    TextRenderer.DrawText(g, CommitLabel, Theme.Small, cm, Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                    TextRenderer.DrawText(g, "取消", T.Small, cn,
-                        (i == hover && hoverNo) ? T.Warn : T.Muted,
+                    TextRenderer.DrawText(g, "取消", Theme.Small, cn,
+                        (i == hover && hoverNo) ? Theme.Warn : Theme.Muted,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 }
                 else
                 {
                     Rectangle del = DelRect(y);
                     bool dh = i == hover && hoverDel;
-                    TextRenderer.DrawText(g, "删除", T.Small, del,
-                        dh ? T.Warn : T.Muted,
+                    TextRenderer.DrawText(g, "删除", Theme.Small, del,
+                        dh ? Theme.Warn : Theme.Muted,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
             }
@@ -220,20 +220,20 @@ namespace EcBaseTool
             if (dragging && dropAt >= 0)
             {
                 int yy = dropAt * rh - scroll;
-                using (Pen p = new Pen(T.Accent, 2)) g.DrawLine(p, U.S(8), yy, Width - U.S(8), yy);
+                using (Pen p = new Pen(Theme.Accent, 2)) g.DrawLine(p, Dpi.S(8), yy, Width - Dpi.S(8), yy);
             }
             if (Entries.Count == 0 && !HasPending)
             {
-                Rectangle em = new Rectangle(U.S(16), U.S(24), Width - U.S(32), U.S(60));
+                Rectangle em = new Rectangle(Dpi.S(16), Dpi.S(24), Width - Dpi.S(32), Dpi.S(60));
                 TextRenderer.DrawText(g, "还没有条目 · 填好表单内容后会即时出现在这里",
-                    T.Small, em, Color.FromArgb(170, 178, 192), TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    Theme.Small, em, Color.FromArgb(170, 178, 192), TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             }
 
             Rectangle th2 = ThumbRect();
             if (!th2.IsEmpty)
             {
                 int c = barDrag ? 148 : (hoverBar ? 186 : 220);
-                using (GraphicsPath thp = T.Round(th2, U.S(3)))
+                using (GraphicsPath thp = Theme.Round(th2, Dpi.S(3)))
                 using (SolidBrush tb = new SolidBrush(Color.FromArgb(c, c + 4, c + 12)))
                     g.FillPath(tb, thp);
             }
@@ -249,7 +249,7 @@ namespace EcBaseTool
             return i < 0 || i >= Count ? -1 : i;
         }
         private Rectangle DelRect(int rowY)
-        { return new Rectangle(Width - U.S(44) - U.S(20), rowY + U.S(13), U.S(40), U.S(20)); }
+        { return new Rectangle(Width - Dpi.S(44) - Dpi.S(20), rowY + Dpi.S(13), Dpi.S(40), Dpi.S(20)); }
         /// <summary>
         /// The pending row has no delete button. The hit area extends 4 px left and right and 6 px
         /// up and down beyond the drawn label.
@@ -258,7 +258,7 @@ namespace EcBaseTool
         {
             if (HasPending && idx >= Entries.Count) return false;
             Rectangle dr = DelRect(idx * RowH - scroll);
-            dr.Inflate(U.S(4), U.S(6));
+            dr.Inflate(Dpi.S(4), Dpi.S(6));
             return dr.Contains(p);
         }
         public Rectangle DeleteHotspot(int idx) { return DelRect(idx * RowH - scroll); }
@@ -271,12 +271,12 @@ namespace EcBaseTool
         /// </summary>
         private Rectangle CommitRect(int rowY)
         {
-            int w = TextRenderer.MeasureText(CommitLabel, T.Small).Width + U.S(18);
-            if (w < U.S(54)) w = U.S(54);
-            return new Rectangle(Width - U.S(70) - w, rowY + U.S(11), w, U.S(24));
+            int w = TextRenderer.MeasureText(CommitLabel, Theme.Small).Width + Dpi.S(18);
+            if (w < Dpi.S(54)) w = Dpi.S(54);
+            return new Rectangle(Width - Dpi.S(70) - w, rowY + Dpi.S(11), w, Dpi.S(24));
         }
         private Rectangle CancelRect(int rowY)
-        { return new Rectangle(Width - U.S(64), rowY + U.S(11), U.S(40), U.S(24)); }
+        { return new Rectangle(Width - Dpi.S(64), rowY + Dpi.S(11), Dpi.S(40), Dpi.S(24)); }
         public Rectangle CommitHotspot(int idx) { return CommitRect(idx * RowH - scroll); }
         public Rectangle CancelHotspot(int idx) { return CancelRect(idx * RowH - scroll); }
 
@@ -286,14 +286,14 @@ namespace EcBaseTool
             if (barDrag)
             {
                 Rectangle th = ThumbRect();
-                int track = Height - U.S(6) - th.Height;
+                int track = Height - Dpi.S(6) - th.Height;
                 int m = MaxScroll;
                 if (track > 0 && m > 0 && !th.IsEmpty)
                 {
                     // Subtracting barGrabY keeps the point where the thumb was grabbed under the
                     // cursor. The thumb top maps linearly onto 0..MaxScroll; m=260, track=110 and
                     // y=55 give 130.
-                    int y = e.Y - barGrabY - U.S(3);
+                    int y = e.Y - barGrabY - Dpi.S(3);
                     if (y < 0) y = 0;
                     if (y > track) y = track;
                     scroll = (int)((long)m * y / track);
@@ -380,7 +380,7 @@ namespace EcBaseTool
             }
             // The left 26 px act as the drag handle. A press there starts a reorder instead of an
             // edit, and Capture keeps moves outside the control tracked.
-            if (e.X < U.S(26)) { dragFrom = row; dragging = true; dropAt = row; Capture = true; return; }
+            if (e.X < Dpi.S(26)) { dragFrom = row; dragging = true; dropAt = row; Capture = true; return; }
             if (InDelete(row, e.Location)) { if (RequestDelete != null) RequestDelete(row); return; }
             if (RequestEdit != null) RequestEdit(row);
         }
@@ -436,7 +436,7 @@ namespace EcBaseTool
         {
             Rectangle th = ThumbRect();
             if (th.IsEmpty) return;
-            int x = Width - U.S(4);
+            int x = Width - Dpi.S(4);
             OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, th.Y + th.Height / 2, 0));
             OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
             OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
@@ -448,7 +448,7 @@ namespace EcBaseTool
         public void SimBarClick(int y)
         {
             if (ThumbRect().IsEmpty) return;
-            int x = Width - U.S(4);
+            int x = Width - Dpi.S(4);
             OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
             OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
         }
@@ -465,7 +465,7 @@ namespace EcBaseTool
     {
         public event Action Changed;   // 条目数/拖拽顺序发生变化
 
-        public int RowH { get { return U.S(34); } }
+        public int RowH { get { return Dpi.S(34); } }
         public List<RowUi> Rows = new List<RowUi>();
         private readonly List<RowUi> pool = new List<RowUi>();
         private bool bulk;
@@ -568,7 +568,7 @@ namespace EcBaseTool
         }
         private static TextBox MakeEdit(Control parent, string text)
         {
-            TextBox t = new TextBox { Text = text, BorderStyle = BorderStyle.FixedSingle, Font = T.Base, BackColor = Color.White };
+            TextBox t = new TextBox { Text = text, BorderStyle = BorderStyle.FixedSingle, Font = Theme.Base, BackColor = Color.White };
             parent.Controls.Add(t);
             return t;
         }
@@ -579,23 +579,23 @@ namespace EcBaseTool
             // 整行行底由各控件（白）覆盖，只需画分隔线 + 手柄 + 叉
             Panel box = r.Box;
             using (Pen dash = new Pen(Color.FromArgb(238, 241, 246)))
-                g.DrawLine(dash, U.S(4), box.Height - 1, ColDelX + U.S(24), box.Height - 1);
+                g.DrawLine(dash, Dpi.S(4), box.Height - 1, ColDelX + Dpi.S(24), box.Height - 1);
 
             using (SolidBrush hb = new SolidBrush(Color.FromArgb(205, 212, 224)))
             {
-                int hx = U.S(9), hy2 = box.Height / 2;
+                int hx = Dpi.S(9), hy2 = box.Height / 2;
                 for (int d = 0; d < 3; d++)
                 {
-                    g.FillEllipse(hb, hx, hy2 - U.S(8) + d * U.S(7), U.S(3), U.S(3));
-                    g.FillEllipse(hb, hx + U.S(5), hy2 - U.S(8) + d * U.S(7), U.S(3), U.S(3));
+                    g.FillEllipse(hb, hx, hy2 - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
+                    g.FillEllipse(hb, hx + Dpi.S(5), hy2 - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
                 }
             }
 
             Rectangle del = DelRect(r);
             using (SolidBrush db = new SolidBrush(Color.FromArgb(150, 158, 172)))
-            using (Pen dp = new Pen(db, Math.Max(1, U.S(2))))
+            using (Pen dp = new Pen(db, Math.Max(1, Dpi.S(2))))
             {
-                int inset = U.S(5);
+                int inset = Dpi.S(5);
                 g.DrawLine(dp, del.Left + inset, del.Top + inset, del.Right - inset, del.Bottom - inset);
                 g.DrawLine(dp, del.Right - inset, del.Top + inset, del.Left + inset, del.Bottom - inset);
             }
@@ -607,8 +607,8 @@ namespace EcBaseTool
         private Rectangle DelRect(RowUi r)
         {
             int cy = r.Box.Height / 2;
-            int sz = U.S(14);
-            return new Rectangle(ColDelX + (U.S(24) - sz) / 2, cy - U.S(7), sz, sz);
+            int sz = Dpi.S(14);
+            return new Rectangle(ColDelX + (Dpi.S(24) - sz) / 2, cy - Dpi.S(7), sz, sz);
         }
         private void RowMouseDown(RowUi r, MouseEventArgs e)
         {
@@ -616,7 +616,7 @@ namespace EcBaseTool
             // The delete hit test comes before the handle check, so a press on the cross never
             // starts a drag.
             if (DelRect(r).Contains(e.Location)) { DeleteRow(r); return; }
-            if (e.X < U.S(26)) { dragFrom = r.Idx; dragging = true; dropAt = r.Idx; r.Box.Capture = true; }
+            if (e.X < Dpi.S(26)) { dragFrom = r.Idx; dragging = true; dropAt = r.Idx; r.Box.Capture = true; }
         }
         /// <summary>
         /// Mouse coordinates arrive relative to the captured row panel. Going through screen
@@ -675,8 +675,8 @@ namespace EcBaseTool
             if (dragging && dropAt >= 0)
             {
                 int y = dropAt * RowH + AutoScrollPosition.Y;
-                using (Pen line = new Pen(T.Accent, U.S(2)))
-                    e.Graphics.DrawLine(line, U.S(6), y, Width - U.S(22), y);
+                using (Pen line = new Pen(Theme.Accent, Dpi.S(2)))
+                    e.Graphics.DrawLine(line, Dpi.S(6), y, Width - Dpi.S(22), y);
             }
         }
         // 行布局按本机 DPI 伸缩；地址列占用其余列之外的剩余宽度。
@@ -686,18 +686,18 @@ namespace EcBaseTool
             // minimum of 80. At width 500 with scale 1 and a 17-px bar: usable 479, address 241,
             // group at 271, size at 345, delete at 455.
             int sbW = SystemInformation.VerticalScrollBarWidth;
-            int usable = ClientSize.Width - sbW - U.S(4);
-            if (usable < U.S(160)) usable = U.S(160);
-            int fixedGrp = U.S(68), fixedSize = U.S(104), delW = U.S(24);
-            int gapH = U.S(6), left = U.S(24);
+            int usable = ClientSize.Width - sbW - Dpi.S(4);
+            if (usable < Dpi.S(160)) usable = Dpi.S(160);
+            int fixedGrp = Dpi.S(68), fixedSize = Dpi.S(104), delW = Dpi.S(24);
+            int gapH = Dpi.S(6), left = Dpi.S(24);
             int addrW = usable - left - fixedGrp - fixedSize - delW - gapH * 3;
-            if (addrW < U.S(80)) addrW = U.S(80);
+            if (addrW < Dpi.S(80)) addrW = Dpi.S(80);
             int gx0 = left + addrW + gapH, gw = fixedGrp, sx0 = gx0 + gw + gapH, sw = fixedSize, dx0 = sx0 + sw + gapH;
             ColAddrX = left; ColAddrW = addrW;
             ColGrpX = gx0; ColGrpW = gw;
             ColSizeX = sx0; ColSizeW = sw;
             ColDelX = dx0;
-            int h = U.S(23);
+            int h = Dpi.S(23);
             for (int i = 0; i < Rows.Count; i++)
             {
                 RowUi row = Rows[i];

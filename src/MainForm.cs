@@ -46,18 +46,18 @@ namespace EcBaseTool
         {
             Text = "EC 基地址添加助手";
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-            BackColor = T.Bg;
+            BackColor = Theme.Bg;
             DoubleBuffered = true;
             AutoScaleMode = AutoScaleMode.None;
             StartPosition = FormStartPosition.CenterScreen;
             AllowDrop = true;
             KeyPreview = true;
 
-            // U.Scale must be set before the first U.S call. Every size below, and all of
+            // Dpi.Scale must be set before the first Dpi.S call. Every size below, and all of
             // LayoutAll, is derived from it.
-            using (Graphics g = CreateGraphics()) U.Scale = g.DpiX / 96f;
-            ClientSize = new Size(U.S(1240), U.S(940));
-            MinimumSize = new Size(U.S(1000), U.S(770));
+            using (Graphics g = CreateGraphics()) Dpi.Scale = g.DpiX / 96f;
+            ClientSize = new Size(Dpi.S(1240), Dpi.S(940));
+            MinimumSize = new Size(Dpi.S(1000), Dpi.S(770));
             BuildUi();
             WireEvents();
             LayoutAll();
@@ -104,10 +104,10 @@ namespace EcBaseTool
 
             btnLoad = Add(new FlatBtn("选择 .xml / .EMU", 0, false), card1);
             btnClear = Add(new FlatBtn("清空", 0, false), card1);
-            lblOutName = AddLabel("输出名", T.Small, T.Muted, card1);
+            lblOutName = AddLabel("输出名", Theme.Small, Theme.Muted, card1);
             txtOutName = AddEdit(card1, "new emu");
-            lblSuffix = AddLabel(".xml / .EMU", T.Small, T.Muted, card1);
-            lblLoadInfo = AddLabel("未载入，将从空白模板新建。", T.Small, T.Muted, card1);
+            lblSuffix = AddLabel(".xml / .EMU", Theme.Small, Theme.Muted, card1);
+            lblLoadInfo = AddLabel("未载入，将从空白模板新建。", Theme.Small, Theme.Muted, card1);
 
             btnUndo = Add(new FlatBtn("撤销", 0, true), card2);
             btnRestore = Add(new FlatBtn("恢复原文", 0, true), card2);
@@ -117,10 +117,10 @@ namespace EcBaseTool
             card2.Controls.Add(list);
 
             btnPickExe = Add(new FlatBtn("选择模拟器 .exe", 0, false), card3);
-            lblExeInfo = AddLabel("选 exe 后自动计算 CHECK", T.Small, T.Muted, card3);
-            lblCheck = AddLabel("CHECK（CRC32）", T.Small, T.Muted, card3);
-            lblName = AddLabel("Name（名字，随便填）", T.Small, T.Muted, card3);
-            lblVer = AddLabel("Ver（版本，随便填）", T.Small, T.Muted, card3);
+            lblExeInfo = AddLabel("选 exe 后自动计算 CHECK", Theme.Small, Theme.Muted, card3);
+            lblCheck = AddLabel("CHECK（CRC32）", Theme.Small, Theme.Muted, card3);
+            lblName = AddLabel("Name（名字，随便填）", Theme.Small, Theme.Muted, card3);
+            lblVer = AddLabel("Ver（版本，随便填）", Theme.Small, Theme.Muted, card3);
             txtCheck = AddEdit(card3, "");
             txtName = AddEdit(card3, "");
             txtVer = AddEdit(card3, "");
@@ -146,10 +146,10 @@ namespace EcBaseTool
             btnSrc = Add(new FlatBtn("载入原文", 0, true), card5);
             btnCopy = Add(new FlatBtn("复制结果 XML", 0, true), card5);
             btnToggle = Add(new FlatBtn("隐藏预览", 0, true), card5);
-            lblPvStat = AddLabel("", T.Small, T.Ok, card5);
+            lblPvStat = AddLabel("", Theme.Small, Theme.Ok, card5);
             preview = new PreviewBox();
             card5.Controls.Add(preview);
-            lblStatus = AddLabel("", T.Small, T.Muted, card5);
+            lblStatus = AddLabel("", Theme.Small, Theme.Muted, card5);
 
             card4.ExtraPaint = PaintBaseHeader;
 
@@ -182,7 +182,7 @@ namespace EcBaseTool
 
         TextBox AddEdit(Control parent, string text)
         {
-            var t = new TextBox { Text = text, Font = T.Base, BorderStyle = BorderStyle.FixedSingle,
+            var t = new TextBox { Text = text, Font = Theme.Base, BorderStyle = BorderStyle.FixedSingle,
                                   BackColor = Color.White };
             parent.Controls.Add(t);
             return t;
@@ -254,9 +254,9 @@ namespace EcBaseTool
         {
             FlatBtn[] all = { btnResult, btnDiff, btnSrc };
             foreach (FlatBtn x in all) { bool sel = (object)x == (object)b; x.Selected = sel;
-                x.BackColor = sel ? T.AccentSoft : Color.White;
-                x.ForeColor = sel ? T.Accent : T.TextColor;
-                x.FlatAppearance.BorderColor = sel ? T.Accent : T.Border; }
+                x.BackColor = sel ? Theme.AccentSoft : Color.White;
+                x.ForeColor = sel ? Theme.Accent : Theme.TextColor;
+                x.FlatAppearance.BorderColor = sel ? Theme.Accent : Theme.Border; }
         }
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); LayoutAll(); }
@@ -266,21 +266,21 @@ namespace EcBaseTool
             // OnResize can fire before BuildUi, when ClientSize is set in the constructor, while
             // no card exists yet.
             if (card1 == null) return;
-            int pad = U.S(16);
-            int top = U.S(64);
+            int pad = Dpi.S(16);
+            int top = Dpi.S(64);
             int bottom = ClientSize.Height - pad;
-            int pvH = U.S(pvCollapsed ? 78 : 300);
-            int rightBottom = bottom - pvH - U.S(10);
+            int pvH = Dpi.S(pvCollapsed ? 78 : 300);
+            int rightBottom = bottom - pvH - Dpi.S(10);
             int cw = ClientSize.Width - pad * 2;
-            int gap = U.S(12);
+            int gap = Dpi.S(12);
             int cardW = (cw - gap) / 2;
 
-            rcLoad = new Rectangle(pad, top, cardW, U.S(112));
-            rcExe = new Rectangle(pad, rightBottom - U.S(150), cardW, U.S(150));
-            int leftTop = rcLoad.Bottom + U.S(10);
-            rcEntries = new Rectangle(pad, leftTop, cardW, Math.Max(U.S(120), rcExe.Top - U.S(10) - leftTop));
+            rcLoad = new Rectangle(pad, top, cardW, Dpi.S(112));
+            rcExe = new Rectangle(pad, rightBottom - Dpi.S(150), cardW, Dpi.S(150));
+            int leftTop = rcLoad.Bottom + Dpi.S(10);
+            rcEntries = new Rectangle(pad, leftTop, cardW, Math.Max(Dpi.S(120), rcExe.Top - Dpi.S(10) - leftTop));
             rcBase = new Rectangle(pad + cardW + gap, top, cardW, rightBottom - top);
-            rcPreview = new Rectangle(pad, rightBottom + U.S(10), cw, pvH);
+            rcPreview = new Rectangle(pad, rightBottom + Dpi.S(10), cw, pvH);
 
             card1.Bounds = rcLoad; card2.Bounds = rcEntries; card3.Bounds = rcExe;
             card4.Bounds = rcBase; card5.Bounds = rcPreview;
@@ -289,55 +289,55 @@ namespace EcBaseTool
             int headerEnd;
             using (Graphics g = CreateGraphics())
             {
-                int tw = TextRenderer.MeasureText(g, "EC 基地址添加助手", T.Title).Width;
+                int tw = TextRenderer.MeasureText(g, "EC 基地址添加助手", Theme.Title).Width;
                 // Mirrors the title and badge geometry in OnPaint: 20 margin, title width, 12 gap,
                 // 140 badge, 28 gap. Both must change together.
-                headerEnd = U.S(20) + tw + U.S(12) + U.S(140) + U.S(28);
+                headerEnd = Dpi.S(20) + tw + Dpi.S(12) + Dpi.S(140) + Dpi.S(28);
             }
-            btnSave.SetBounds(headerEnd, U.S(16), U.S(78), U.S(28));
-            btnDlXml.SetBounds(headerEnd + U.S(78) + U.S(8), U.S(16), U.S(100), U.S(28));
-            btnDlEmu.SetBounds(headerEnd + U.S(78) + U.S(8) + U.S(100) + U.S(8), U.S(16), U.S(104), U.S(28));
+            btnSave.SetBounds(headerEnd, Dpi.S(16), Dpi.S(78), Dpi.S(28));
+            btnDlXml.SetBounds(headerEnd + Dpi.S(78) + Dpi.S(8), Dpi.S(16), Dpi.S(100), Dpi.S(28));
+            btnDlEmu.SetBounds(headerEnd + Dpi.S(78) + Dpi.S(8) + Dpi.S(100) + Dpi.S(8), Dpi.S(16), Dpi.S(104), Dpi.S(28));
 
             // 卡片 1：第一排载入、清空与输出名，第二排载入信息
-            btnLoad.SetBounds(U.S(16), U.S(50), U.S(128), U.S(28));
-            btnClear.SetBounds(U.S(152), U.S(50), U.S(64), U.S(28));
-            lblOutName.SetBounds(U.S(222), U.S(54), U.S(52), U.S(20));
-            txtOutName.SetBounds(U.S(276), U.S(54), U.S(150), U.S(24));
-            lblSuffix.SetBounds(U.S(432), U.S(54), U.S(90), U.S(20));
+            btnLoad.SetBounds(Dpi.S(16), Dpi.S(50), Dpi.S(128), Dpi.S(28));
+            btnClear.SetBounds(Dpi.S(152), Dpi.S(50), Dpi.S(64), Dpi.S(28));
+            lblOutName.SetBounds(Dpi.S(222), Dpi.S(54), Dpi.S(52), Dpi.S(20));
+            txtOutName.SetBounds(Dpi.S(276), Dpi.S(54), Dpi.S(150), Dpi.S(24));
+            lblSuffix.SetBounds(Dpi.S(432), Dpi.S(54), Dpi.S(90), Dpi.S(20));
             // The suffix label is hidden when it would run past the card's right edge.
-            lblSuffix.Visible = (U.S(432) + U.S(90) <= cardW - U.S(8));
-            lblLoadInfo.SetBounds(U.S(16), U.S(84), cardW - U.S(32), U.S(20));
+            lblSuffix.Visible = (Dpi.S(432) + Dpi.S(90) <= cardW - Dpi.S(8));
+            lblLoadInfo.SetBounds(Dpi.S(16), Dpi.S(84), cardW - Dpi.S(32), Dpi.S(20));
 
             // 卡片 2
-            int y2 = U.S(48);
-            btnUndo.SetBounds(U.S(16), y2, U.S(60), U.S(24));
-            btnRestore.SetBounds(U.S(82), y2, U.S(76), U.S(24));
-            btnSrcEdit.SetBounds(U.S(164), y2, U.S(76), U.S(24));
-            btnNew.SetBounds(cardW - U.S(16) - U.S(76), y2, U.S(76), U.S(24));
-            list.SetBounds(U.S(10), y2 + U.S(32), cardW - U.S(20), rcEntries.Height - (y2 + U.S(32)) - U.S(10));
+            int y2 = Dpi.S(48);
+            btnUndo.SetBounds(Dpi.S(16), y2, Dpi.S(60), Dpi.S(24));
+            btnRestore.SetBounds(Dpi.S(82), y2, Dpi.S(76), Dpi.S(24));
+            btnSrcEdit.SetBounds(Dpi.S(164), y2, Dpi.S(76), Dpi.S(24));
+            btnNew.SetBounds(cardW - Dpi.S(16) - Dpi.S(76), y2, Dpi.S(76), Dpi.S(24));
+            list.SetBounds(Dpi.S(10), y2 + Dpi.S(32), cardW - Dpi.S(20), rcEntries.Height - (y2 + Dpi.S(32)) - Dpi.S(10));
 
             // 卡片 3
-            btnPickExe.SetBounds(U.S(16), U.S(44), U.S(132), U.S(28));
-            lblExeInfo.SetBounds(U.S(156), U.S(48), cardW - U.S(172), U.S(20));
+            btnPickExe.SetBounds(Dpi.S(16), Dpi.S(44), Dpi.S(132), Dpi.S(28));
+            lblExeInfo.SetBounds(Dpi.S(156), Dpi.S(48), cardW - Dpi.S(172), Dpi.S(20));
             // Three equal columns inside 16 px margins with two 10 px gaps. A card 400 wide gives
             // cc = (400 - 32 - 20) / 3 = 116.
-            int cc = (cardW - U.S(32) - U.S(20)) / 3;
+            int cc = (cardW - Dpi.S(32) - Dpi.S(20)) / 3;
             // 三个小标签并排，各自位于对应输入框上方
             for (int i = 0; i < 3; i++)
             {
                 var lb = new[] { lblCheck, lblName, lblVer }[i];
-                lb.SetBounds(U.S(16) + (cc + U.S(10)) * i, U.S(76), cc, U.S(18));
+                lb.SetBounds(Dpi.S(16) + (cc + Dpi.S(10)) * i, Dpi.S(76), cc, Dpi.S(18));
             }
-            txtCheck.SetBounds(U.S(16), U.S(96), cc, U.S(24));
-            txtName.SetBounds(U.S(16) + cc + U.S(10), U.S(96), cc, U.S(24));
-            txtVer.SetBounds(U.S(16) + (cc + U.S(10)) * 2, U.S(96), cc, U.S(24));
+            txtCheck.SetBounds(Dpi.S(16), Dpi.S(96), cc, Dpi.S(24));
+            txtName.SetBounds(Dpi.S(16) + cc + Dpi.S(10), Dpi.S(96), cc, Dpi.S(24));
+            txtVer.SetBounds(Dpi.S(16) + (cc + Dpi.S(10)) * 2, Dpi.S(96), cc, Dpi.S(24));
 
             // 卡片 4
-            int gw = rcBase.Width - U.S(16);
-            int gy = U.S(88);
-            int gridH = rcBase.Height - U.S(32);
-            int chipH = U.S(26), gch = U.S(5), ggap = U.S(5);
-            int rowW = rcBase.Width - U.S(32); // 芯片可用宽度
+            int gw = rcBase.Width - Dpi.S(16);
+            int gy = Dpi.S(88);
+            int gridH = rcBase.Height - Dpi.S(32);
+            int chipH = Dpi.S(26), gch = Dpi.S(5), ggap = Dpi.S(5);
+            int rowW = rcBase.Width - Dpi.S(32); // 芯片可用宽度
             // 先把所有芯片铺开算出几行，再用剩余高度定表格行数
             int[] chipW = new int[Tags.Length];
             int cx = 0, rows = 1;
@@ -345,8 +345,8 @@ namespace EcBaseTool
             {
                 for (int i = 0; i < Tags.Length; i++)
                 {
-                    int w = TextRenderer.MeasureText(g, Tags[i], T.Chip).Width + U.S(18);
-                    if (w < U.S(44)) w = U.S(44);
+                    int w = TextRenderer.MeasureText(g, Tags[i], Theme.Chip).Width + Dpi.S(18);
+                    if (w < Dpi.S(44)) w = Dpi.S(44);
                     chipW[i] = w;
                     // A chip never wraps when it is first on its row, so an over-wide chip gets
                     // its own row. The placement loop below uses the same rule and must stay in
@@ -355,39 +355,39 @@ namespace EcBaseTool
                     cx += w + gch;
                 }
             }
-            int chipZone = rows * (chipH + ggap) + U.S(4);
-            int availH = gridH - U.S(10) - chipZone - gy;
-            int rowH0 = U.S(34);
+            int chipZone = rows * (chipH + ggap) + Dpi.S(4);
+            int availH = gridH - Dpi.S(10) - chipZone - gy;
+            int rowH0 = Dpi.S(34);
             // Rounded down to whole 34 px rows, with at least 3. For example, 250 becomes 238,
             // which is 7 rows.
             availH = availH / rowH0 * rowH0;
             if (availH < rowH0 * 3) availH = rowH0 * 3;
-            grid.SetBounds(U.S(8), gy, gw, availH);
-            int by = gy + availH + U.S(12);
+            grid.SetBounds(Dpi.S(8), gy, gw, availH);
+            int by = gy + availH + Dpi.S(12);
             int x = 0, line = 0;
             for (int i = 0; i < Tags.Length; i++)
             {
                 if (x > 0 && x + chipW[i] > rowW) { x = 0; line++; }
-                chips[i].SetBounds(U.S(16) + x, by + line * (chipH + ggap), chipW[i], chipH);
+                chips[i].SetBounds(Dpi.S(16) + x, by + line * (chipH + ggap), chipW[i], chipH);
                 x += chipW[i] + gch;
             }
-            btnAddRow.SetBounds(U.S(16), gridH, U.S(92), U.S(26));
-            btnCommit.SetBounds(U.S(16) + U.S(92) + U.S(8), gridH, U.S(126), U.S(26));
+            btnAddRow.SetBounds(Dpi.S(16), gridH, Dpi.S(92), Dpi.S(26));
+            btnCommit.SetBounds(Dpi.S(16) + Dpi.S(92) + Dpi.S(8), gridH, Dpi.S(126), Dpi.S(26));
 
             // 卡片 5（折叠态只有 78px，紧凑为要）
-            int y5 = U.S(42);
-            btnResult.SetBounds(U.S(16), y5, U.S(72), U.S(24));
-            btnDiff.SetBounds(U.S(92), y5, U.S(72), U.S(24));
-            btnSrc.SetBounds(U.S(168), y5, U.S(76), U.S(24));
-            btnCopy.SetBounds(U.S(252), y5, U.S(96), U.S(24));
-            btnToggle.SetBounds(rcPreview.Width - U.S(16) - U.S(76), y5, U.S(76), U.S(24));
-            lblPvStat.SetBounds(U.S(360), y5, U.S(200), U.S(24));
-            int pvY = y5 + U.S(30);
-            int pvH2 = rcPreview.Height - pvY - U.S(26);
-            preview.SetBounds(U.S(10), pvY, rcPreview.Width - U.S(20), Math.Max(U.S(20), pvH2));
+            int y5 = Dpi.S(42);
+            btnResult.SetBounds(Dpi.S(16), y5, Dpi.S(72), Dpi.S(24));
+            btnDiff.SetBounds(Dpi.S(92), y5, Dpi.S(72), Dpi.S(24));
+            btnSrc.SetBounds(Dpi.S(168), y5, Dpi.S(76), Dpi.S(24));
+            btnCopy.SetBounds(Dpi.S(252), y5, Dpi.S(96), Dpi.S(24));
+            btnToggle.SetBounds(rcPreview.Width - Dpi.S(16) - Dpi.S(76), y5, Dpi.S(76), Dpi.S(24));
+            lblPvStat.SetBounds(Dpi.S(360), y5, Dpi.S(200), Dpi.S(24));
+            int pvY = y5 + Dpi.S(30);
+            int pvH2 = rcPreview.Height - pvY - Dpi.S(26);
+            preview.SetBounds(Dpi.S(10), pvY, rcPreview.Width - Dpi.S(20), Math.Max(Dpi.S(20), pvH2));
             preview.Visible = !pvCollapsed;
             lblStatus.Visible = !pvCollapsed;   // 折叠只剩二排时不绕这条长文案
-            lblStatus.SetBounds(U.S(16), rcPreview.Height - U.S(26), rcPreview.Width - U.S(32), U.S(20));
+            lblStatus.SetBounds(Dpi.S(16), rcPreview.Height - Dpi.S(26), rcPreview.Width - Dpi.S(32), Dpi.S(20));
 
             Invalidate();
         }
@@ -400,32 +400,32 @@ namespace EcBaseTool
             int x;
             // 列标题与表格各列对齐
             x = grid.Left + grid.ColAddrX;
-            TextRenderer.DrawText(g, "Address（基地址，十六进制）", T.Small,
-                new Rectangle(x, U.S(y), grid.ColAddrW, U.S(18)), T.Muted, TextFormatFlags.Default);
+            TextRenderer.DrawText(g, "Address（基地址，十六进制）", Theme.Small,
+                new Rectangle(x, Dpi.S(y), grid.ColAddrW, Dpi.S(18)), Theme.Muted, TextFormatFlags.Default);
             x = grid.Left + grid.ColGrpX;
-            TextRenderer.DrawText(g, "机种", T.Small, new Rectangle(x, U.S(y), grid.ColGrpW, U.S(18)), T.Muted, TextFormatFlags.Default);
+            TextRenderer.DrawText(g, "机种", Theme.Small, new Rectangle(x, Dpi.S(y), grid.ColGrpW, Dpi.S(18)), Theme.Muted, TextFormatFlags.Default);
             x = grid.Left + grid.ColSizeX;
-            TextRenderer.DrawText(g, "SIZE", T.Small, new Rectangle(x, U.S(y), grid.ColSizeW, U.S(18)), T.Muted, TextFormatFlags.Default);
+            TextRenderer.DrawText(g, "SIZE", Theme.Small, new Rectangle(x, Dpi.S(y), grid.ColSizeW, Dpi.S(18)), Theme.Muted, TextFormatFlags.Default);
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
             Graphics g = e.Graphics;
-            using (SolidBrush bg = new SolidBrush(T.Bg)) g.FillRectangle(bg, ClientRectangle);
+            using (SolidBrush bg = new SolidBrush(Theme.Bg)) g.FillRectangle(bg, ClientRectangle);
 
             // 标题与版本徽标
             string name = "EC 基地址添加助手";
-            TextRenderer.DrawText(g, name, T.Title, new Point(U.S(20), U.S(14)), T.TextColor);
-            int nameW = TextRenderer.MeasureText(g, name, T.Title).Width;
-            Rectangle badge = new Rectangle(U.S(20) + nameW + U.S(12), U.S(18), U.S(140), U.S(20));
+            TextRenderer.DrawText(g, name, Theme.Title, new Point(Dpi.S(20), Dpi.S(14)), Theme.TextColor);
+            int nameW = TextRenderer.MeasureText(g, name, Theme.Title).Width;
+            Rectangle badge = new Rectangle(Dpi.S(20) + nameW + Dpi.S(12), Dpi.S(18), Dpi.S(140), Dpi.S(20));
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (GraphicsPath gp = T.Round(badge, 10))
+            using (GraphicsPath gp = Theme.Round(badge, 10))
             {
-                using (SolidBrush bb = new SolidBrush(T.AccentSoft)) g.FillPath(bb, gp);
+                using (SolidBrush bb = new SolidBrush(Theme.AccentSoft)) g.FillPath(bb, gp);
                 using (Pen bp = new Pen(Color.FromArgb(213, 224, 255))) g.DrawPath(bp, gp);
             }
-            TextRenderer.DrawText(g, "原生版 v1.33 · .NET 4.0", T.Small, badge, T.Accent,
+            TextRenderer.DrawText(g, "原生版 v1.33 · .NET 4.0", Theme.Small, badge, Theme.Accent,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
@@ -1103,25 +1103,25 @@ namespace EcBaseTool
             string draft = src ?? EcXml.EmptyTemplate;   // 最新草稿
             dlg.Text = "源码编辑（下方预览实时同步）";
             dlg.StartPosition = FormStartPosition.CenterParent;
-            dlg.ClientSize = new Size(U.S(880), U.S(600));
-            dlg.MinimumSize = new Size(U.S(600), U.S(400));
-            dlg.Font = T.Base;
-            dlg.BackColor = T.Bg;
+            dlg.ClientSize = new Size(Dpi.S(880), Dpi.S(600));
+            dlg.MinimumSize = new Size(Dpi.S(600), Dpi.S(400));
+            dlg.Font = Theme.Base;
+            dlg.BackColor = Theme.Bg;
             TextBox tb = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false,
-                                       Font = T.Mono, Dock = DockStyle.Fill, Text = draft, AcceptsTab = true,
+                                       Font = Theme.Mono, Dock = DockStyle.Fill, Text = draft, AcceptsTab = true,
                                        AcceptsReturn = true };
             // The panel takes the dialog width before the right-anchored buttons are added, so they keep
             // their places when it docks.
-            Panel bottom = new Panel { Dock = DockStyle.Bottom, Width = dlg.ClientSize.Width, Height = U.S(44), BackColor = T.Bg };
+            Panel bottom = new Panel { Dock = DockStyle.Bottom, Width = dlg.ClientSize.Width, Height = Dpi.S(44), BackColor = Theme.Bg };
             FlatBtn bsave = new FlatBtn("保存到文件", 1, false);
             FlatBtn bapply = new FlatBtn("应用到预览", 0, false);
             FlatBtn bcancel = new FlatBtn("取消", 0, false);
-            bsave.SetBounds(U.S(636), U.S(8), U.S(124), U.S(28));
-            bapply.SetBounds(U.S(500), U.S(8), U.S(124), U.S(28));
-            bcancel.SetBounds(U.S(770), U.S(8), U.S(88), U.S(28));
+            bsave.SetBounds(Dpi.S(636), Dpi.S(8), Dpi.S(124), Dpi.S(28));
+            bapply.SetBounds(Dpi.S(500), Dpi.S(8), Dpi.S(124), Dpi.S(28));
+            bcancel.SetBounds(Dpi.S(770), Dpi.S(8), Dpi.S(88), Dpi.S(28));
             bsave.Anchor = bapply.Anchor = bcancel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             bottom.Controls.Add(bsave); bottom.Controls.Add(bapply); bottom.Controls.Add(bcancel);
-            Panel body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(U.S(8)) };
+            Panel body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(Dpi.S(8)) };
             body.Controls.Add(tb);
             dlg.Controls.Add(body); dlg.Controls.Add(bottom);
             dlg.KeyPreview = true;
@@ -1304,14 +1304,14 @@ namespace EcBaseTool
         void Status(string msg, int kind, string hint)
         {
             lblStatus.Text = msg;
-            lblStatus.ForeColor = kind == 2 ? T.Warn : (kind == 1 ? T.Ok : T.Muted);
+            lblStatus.ForeColor = kind == 2 ? Theme.Warn : (kind == 1 ? Theme.Ok : Theme.Muted);
             string h = hint ?? ""; // null 与 "" 都清除卡片 3 的提示
             if (card3.Hint != h)
             {
                 card3.Hint = h;
-                card3.HintColor = T.Warn;
+                card3.HintColor = Theme.Warn;
                 // 只重绘卡片 3 顶部的提示区域
-                card3.Invalidate(new Rectangle(0, 0, card3.Width, U.S(40)));
+                card3.Invalidate(new Rectangle(0, 0, card3.Width, Dpi.S(40)));
             }
         }
 
@@ -1328,7 +1328,7 @@ namespace EcBaseTool
             SetViewSelected(previewMode == 0 ? btnResult : (previewMode == 1 ? btnDiff : btnSrc));
             if (ps.HasBounds)
             {
-                float cur = U.Scale;
+                float cur = Dpi.Scale;
                 float sv = ps.Scale;
                 // The saved size is rescaled for the current DPI; a saved scale of 0.3 or below
                 // counts as absent. Saved at 1.5 and opened at 1.0, a width of 1500 becomes 1000.
@@ -1379,7 +1379,7 @@ namespace EcBaseTool
                 {
                     X = rc.X, Y = rc.Y, W = rc.Width, H = rc.Height,
                     Max = WindowState == FormWindowState.Maximized,
-                    Collapsed = pvCollapsed, Mode = previewMode, Scale = U.Scale });
+                    Collapsed = pvCollapsed, Mode = previewMode, Scale = Dpi.Scale });
             }
             catch { /* prefs 失败静默 */ }
         }
@@ -1432,7 +1432,7 @@ namespace EcBaseTool
                  "scale={7:0.##} client={8}x{9} screen={10}x{11} work={12}x{13}\r\n" +
                  "bounds={14} state={15} pv={16} view={17} src={18}",
                 entries.Count, lastMode, roundTripOk ? 1 : 0, outXml.Length, outEmu.Length, diffAdd, diffDel,
-                U.Scale, ClientSize.Width, ClientSize.Height, sc.Width, sc.Height, wa.Width, wa.Height,
+                Dpi.Scale, ClientSize.Width, ClientSize.Height, sc.Width, sc.Height, wa.Width, wa.Height,
                 Bounds, WindowState, pvCollapsed ? 1 : 0, previewMode, srcName.Length > 0 ? srcName : "-");
             s += "\r\ndelCx=" + CellCx(list, list.DeleteHotspot(0)) + " newCx=" + CellCx(card2, btnNew.Bounds);
             s += " listW=" + list.Width + " listH=" + list.Height + " scroll=" + list.ScrollTop + " scrollMax=" + list.ScrollMax + " thumb=" + list.BarState();

@@ -13,7 +13,7 @@ class PreviewBox : Panel {
     const int WM_SETREDRAW = 0x0B;
     public const int KeepView = -2;
     [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wp, IntPtr lp);
-    int Gutter { get { return U.S(46); } }
+    int Gutter { get { return Dpi.S(46); } }
 
     public PreviewBox() {
         BackColor = Color.White;
@@ -21,7 +21,7 @@ class PreviewBox : Panel {
             BorderStyle = BorderStyle.None,
             ReadOnly = true, WordWrap = false,
             ScrollBars = RichTextBoxScrollBars.Vertical,
-            Font = T.Mono, BackColor = Color.White, ForeColor = T.TextColor,
+            Font = Theme.Mono, BackColor = Color.White, ForeColor = Theme.TextColor,
             DetectUrls = false, HideSelection = false, ShortcutsEnabled = true
         };
         Controls.Add(rtb);
@@ -34,8 +34,8 @@ class PreviewBox : Panel {
     }
     protected override void OnResize(EventArgs e) {
         base.OnResize(e);
-        int b = U.S(2);
-        rtb.SetBounds(Gutter, b, Width - Gutter - U.S(2), Height - b - U.S(2));
+        int b = Dpi.S(2);
+        rtb.SetBounds(Gutter, b, Width - Gutter - Dpi.S(2), Height - b - Dpi.S(2));
     }
 
     public void SetText(string text, int mode, int focusLine = -1) {
@@ -150,8 +150,8 @@ class PreviewBox : Panel {
             // coordinates.
             int y = rtb.GetPositionFromCharIndex(charIdx).Y + rtb.Top;
             if (y > Height) break;
-            Rectangle r = new Rectangle(U.S(2), y, Gutter - U.S(8), rtb.Font.Height + U.S(2));
-            TextRenderer.DrawText(g, (i + 1).ToString(), T.MonoSmall, r, Color.FromArgb(170, 178, 192), TextFormatFlags.Right);
+            Rectangle r = new Rectangle(Dpi.S(2), y, Gutter - Dpi.S(8), rtb.Font.Height + Dpi.S(2));
+            TextRenderer.DrawText(g, (i + 1).ToString(), Theme.MonoSmall, r, Color.FromArgb(170, 178, 192), TextFormatFlags.Right);
         }
     }
 }
