@@ -229,11 +229,11 @@ namespace EcBaseTool
                     Theme.Small, em, Color.FromArgb(170, 178, 192), TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             }
 
-            Rectangle th2 = ThumbRect();
-            if (!th2.IsEmpty)
+            Rectangle thumb = ThumbRect();
+            if (!thumb.IsEmpty)
             {
                 int c = barDrag ? 148 : (hoverBar ? 186 : 220);
-                using (GraphicsPath thp = Theme.Round(th2, Dpi.S(3)))
+                using (GraphicsPath thp = Theme.Round(thumb, Dpi.S(3)))
                 using (SolidBrush tb = new SolidBrush(Color.FromArgb(c, c + 4, c + 12)))
                     g.FillPath(tb, thp);
             }
@@ -348,8 +348,8 @@ namespace EcBaseTool
         {
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
-            Rectangle th0 = BarHit();
-            if (!th0.IsEmpty && th0.Contains(e.Location))
+            Rectangle hit = BarHit();
+            if (!hit.IsEmpty && hit.Contains(e.Location))
             {
                 Rectangle th = ThumbRect();
                 if (th.Contains(e.Location))
@@ -390,10 +390,10 @@ namespace EcBaseTool
             if (barDrag)
             {
                 barDrag = false; Capture = false;
-                int m2 = MaxScroll;
+                int m = MaxScroll;
                 // After a thumb drag, scroll snaps to a whole row unless it sits at either end.
                 // With RowH 46 and scroll 100, round(2.17)=2 gives 92.
-                if (scroll > 0 && scroll < m2)
+                if (scroll > 0 && scroll < m)
                     scroll = (int)Math.Round(scroll / (double)RowH) * RowH;
                 ClampScroll(); Invalidate();
                 return;
@@ -583,11 +583,11 @@ namespace EcBaseTool
 
             using (SolidBrush hb = new SolidBrush(Color.FromArgb(205, 212, 224)))
             {
-                int hx = Dpi.S(9), hy2 = box.Height / 2;
+                int hx = Dpi.S(9), hy = box.Height / 2;
                 for (int d = 0; d < 3; d++)
                 {
-                    g.FillEllipse(hb, hx, hy2 - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
-                    g.FillEllipse(hb, hx + Dpi.S(5), hy2 - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
+                    g.FillEllipse(hb, hx, hy - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
+                    g.FillEllipse(hb, hx + Dpi.S(5), hy - Dpi.S(8) + d * Dpi.S(7), Dpi.S(3), Dpi.S(3));
                 }
             }
 
@@ -692,11 +692,10 @@ namespace EcBaseTool
             int gapH = Dpi.S(6), left = Dpi.S(24);
             int addrW = usable - left - fixedGrp - fixedSize - delW - gapH * 3;
             if (addrW < Dpi.S(80)) addrW = Dpi.S(80);
-            int gx0 = left + addrW + gapH, gw = fixedGrp, sx0 = gx0 + gw + gapH, sw = fixedSize, dx0 = sx0 + sw + gapH;
             ColAddrX = left; ColAddrW = addrW;
-            ColGrpX = gx0; ColGrpW = gw;
-            ColSizeX = sx0; ColSizeW = sw;
-            ColDelX = dx0;
+            ColGrpX = left + addrW + gapH; ColGrpW = fixedGrp;
+            ColSizeX = ColGrpX + ColGrpW + gapH; ColSizeW = fixedSize;
+            ColDelX = ColSizeX + ColSizeW + gapH;
             int h = Dpi.S(23);
             for (int i = 0; i < Rows.Count; i++)
             {
@@ -715,8 +714,6 @@ namespace EcBaseTool
         }
         protected override void OnResize(EventArgs e)
         { base.OnResize(e); LayoutRows(); }
-        protected override void OnMouseWheel(MouseEventArgs e)
-        { base.OnMouseWheel(e); }
 
         /// <summary>
         /// This appends to f without clearing it. Rows with both address and size blank are skipped
