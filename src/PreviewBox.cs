@@ -106,12 +106,12 @@ class PreviewBox : Panel {
                     }
                 }
                 if (focusLine < 0) focusLine = 0;
-                int lines2 = rtb.Lines.Length;
+                int lines = rtb.Lines.Length;
                 // Empty text has no lines, so this clamp can give -1; Math.Max keeps the line
                 // index from going negative.
-                if (focusLine >= lines2) focusLine = lines2 - 1;
-                int ci2 = rtb.GetFirstCharIndexFromLine(Math.Max(0, focusLine));
-                if (ci2 >= 0) { rtb.SelectionStart = ci2; rtb.SelectionLength = 0; rtb.ScrollToCaret(); }
+                if (focusLine >= lines) focusLine = lines - 1;
+                int ci = rtb.GetFirstCharIndexFromLine(Math.Max(0, focusLine));
+                if (ci >= 0) { rtb.SelectionStart = ci; rtb.SelectionLength = 0; rtb.ScrollToCaret(); }
             }
             rtb.Select(rtb.SelectionStart, 0);
         } finally {
