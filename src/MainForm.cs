@@ -162,8 +162,7 @@ namespace EcBaseTool
 
         Card NewCard(int num, string title, string hint)
         {
-            var c = new Card { Num = num, Title = title, Hint = hint };
-            return c;
+            return new Card { Num = num, Title = title, Hint = hint };
         }
 
         T Add<T>(T c, Control parent = null) where T : Control
@@ -253,7 +252,7 @@ namespace EcBaseTool
         void SetViewSelected(FlatBtn b)
         {
             FlatBtn[] all = { btnResult, btnDiff, btnSrc };
-            foreach (FlatBtn x in all) { bool sel = (object)x == (object)b; x.Selected = sel;
+            foreach (FlatBtn x in all) { bool sel = x == b; x.Selected = sel;
                 x.BackColor = sel ? Theme.AccentSoft : Color.White;
                 x.ForeColor = sel ? Theme.Accent : Theme.TextColor;
                 x.FlatAppearance.BorderColor = sel ? Theme.Accent : Theme.Border; }
@@ -357,11 +356,10 @@ namespace EcBaseTool
             }
             int chipZone = rows * (chipH + ggap) + Dpi.S(4);
             int availH = gridH - Dpi.S(10) - chipZone - gy;
-            int rowH0 = Dpi.S(34);
             // Rounded down to whole 34 px rows, with at least 3. For example, 250 becomes 238,
             // which is 7 rows.
-            availH = availH / rowH0 * rowH0;
-            if (availH < rowH0 * 3) availH = rowH0 * 3;
+            availH = availH / grid.RowH * grid.RowH;
+            if (availH < grid.RowH * 3) availH = grid.RowH * 3;
             grid.SetBounds(Dpi.S(8), gy, gw, availH);
             int by = gy + availH + Dpi.S(12);
             int x = 0, line = 0;
@@ -383,8 +381,8 @@ namespace EcBaseTool
             btnToggle.SetBounds(rcPreview.Width - Dpi.S(16) - Dpi.S(76), y5, Dpi.S(76), Dpi.S(24));
             lblPvStat.SetBounds(Dpi.S(360), y5, Dpi.S(200), Dpi.S(24));
             int pvY = y5 + Dpi.S(30);
-            int pvH2 = rcPreview.Height - pvY - Dpi.S(26);
-            preview.SetBounds(Dpi.S(10), pvY, rcPreview.Width - Dpi.S(20), Math.Max(Dpi.S(20), pvH2));
+            int boxH = rcPreview.Height - pvY - Dpi.S(26);
+            preview.SetBounds(Dpi.S(10), pvY, rcPreview.Width - Dpi.S(20), Math.Max(Dpi.S(20), boxH));
             preview.Visible = !pvCollapsed;
             lblStatus.Visible = !pvCollapsed;   // 折叠只剩二排时不绕这条长文案
             lblStatus.SetBounds(Dpi.S(16), rcPreview.Height - Dpi.S(26), rcPreview.Width - Dpi.S(32), Dpi.S(20));
@@ -598,8 +596,7 @@ namespace EcBaseTool
             if (editingIndex >= 0) { Status("正在编辑已有条目：改动已经实时生效，不用再点添加。", 0); return; }
             FormData f = ReadForm();
             if (EcXml.FormIsEmpty(f))
-            { string em = "表单还是空的：先填 CHECK / Name 和至少一行基地址。";
-              Status(em, 2, "还不能添加：表单还是空的"); return; }
+            { Status("表单还是空的：先填 CHECK / Name 和至少一行基地址。", 2, "还不能添加：表单还是空的"); return; }
             try { EcXml.ValidateForm(f); }
             catch (Exception ex) { Status("还不能添加：" + ex.Message, 2, "还不能添加：" + ex.Message); return; }
             // This refresh rebuilds outText from the validated form and recomputes
@@ -778,15 +775,14 @@ namespace EcBaseTool
             bool canAdd = !edit && !EcXml.FormIsEmpty(f);   // 只有"新建且有内容"才需要「添加这条记录」
             btnCommit.Visible = true;                       // 恒显示
             btnCommit.Enabled = (edit || canAdd);
-            string capl = edit ? "✓ 保存修改" : (list.PendReplace >= 0 ? "＋ 应用替换" : "＋ 添加这条记录");
-            if (btnCommit.Text != capl) btnCommit.Text = capl;
+            string commitText = edit ? "✓ 保存修改" : (list.PendReplace >= 0 ? "＋ 应用替换" : "＋ 添加这条记录");
+            if (btnCommit.Text != commitText) btnCommit.Text = commitText;
 
             // Dirty only applies once a file is loaded. A document built from the blank template
             // never shows the dot.
             dirtyNow = (original != null && !string.Equals(outText, original, StringComparison.Ordinal));
-            const string SAVE0 = "保存";
-            string capl2 = dirtyNow ? (SAVE0 + " ●") : SAVE0;   // 顶栏【保存】（已改但未写盘 → ●）
-            if (btnSave.Text != capl2) btnSave.Text = capl2;
+            string saveText = dirtyNow ? "保存 ●" : "保存";   // 顶栏【保存】（已改但未写盘 → ●）
+            if (btnSave.Text != saveText) btnSave.Text = saveText;
             if (wantScrollPending)
             {
                 wantScrollPending = false;
@@ -1358,8 +1354,8 @@ namespace EcBaseTool
         {
             foreach (Screen s in Screen.AllScreens)
             {
-                Rectangle is0 = Rectangle.Intersect(s.WorkingArea, r);
-                if (is0.Width >= 160 && is0.Height >= 80) return true;
+                Rectangle overlap = Rectangle.Intersect(s.WorkingArea, r);
+                if (overlap.Width >= 160 && overlap.Height >= 80) return true;
             }
             return false;
         }
@@ -1409,8 +1405,8 @@ namespace EcBaseTool
                 suppress = false;
                 RefreshAll();
             }
-            string dj = Arg(args, "--do");
-            if (dj != null) RunScript(dj);
+            string script = Arg(args, "--do");
+            if (script != null) RunScript(script);
             if (Has(args, "--diff")) { previewMode = 1; SetViewSelected(btnDiff); RefreshAll(); }
             if (Has(args, "--hidepv")) { pvCollapsed = true; btnToggle.Text = "显示预览"; LayoutAll(); }
             string exp = Arg(args, "--export");
