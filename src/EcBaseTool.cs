@@ -727,7 +727,7 @@ namespace EcBaseTool
                     string s = r.Size.Text.Trim();
                     string gt = r.Grp.Text.Trim();
                     if (a.Length == 0 && s.Length == 0) continue;
-                    f.Rows.Add(new BaseItem { A = a, S = s });
+                    f.Rows.Add(new BaseItem { Address = a, Size = s });
                     // 行尾无标签时继承当前分组（最近一次插入基地址所用）。
                     f.RowGroups.Add(gt.Length > 0 ? gt : ActiveGroup);
                 }

@@ -9,7 +9,7 @@ namespace EcBaseTool {
 // ============================================================
 //  数据模型
 // ============================================================
-class BaseItem   { public string A = ""; public string S = ""; }
+class BaseItem   { public string Address = ""; public string Size = ""; }
 class GroupItem  { public string Tag = ""; public List<BaseItem> Bases = new List<BaseItem>(); public string Other = ""; }
 class AttrItem   { public string K = ""; public string V = ""; }
 class Entry {
@@ -322,7 +322,7 @@ static class EcXml {
                     Match am = addrRx.Match(bm.Groups[1].Value);
                     Match sm = sizeRx.Match(bm.Groups[1].Value);
                     // A BASE without Address or SIZE yields an empty string for it.
-                    g.Bases.Add(new BaseItem { A = am.Success ? am.Groups[1].Value : "", S = sm.Success ? sm.Groups[1].Value : "" });
+                    g.Bases.Add(new BaseItem { Address = am.Success ? am.Groups[1].Value : "", Size = sm.Success ? sm.Groups[1].Value : "" });
                 }
                 g.Other = baseRx.Replace(gin, "").Trim();
                 e.Groups.Add(g);
@@ -360,10 +360,10 @@ static class EcXml {
             sb.Append(indent).Append('\t').Append('<').Append(tag).Append('>').Append(nl);
             foreach (int r in byTag[tag]) {
                 // BASE 统一写成 <BASE ...></BASE> 形式
-                string size = f.Rows[r].S;
+                string size = f.Rows[r].Size;
                 // SIZE is written without 0x and upper-cased, so "0x1f0000" becomes "1F0000".
                 if (size.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) size = size.Substring(2);
-                sb.Append(indent).Append("\t\t<BASE Address=\"").Append(Esc(f.Rows[r].A)).Append("\" SIZE=\"").Append(Esc(size.ToUpperInvariant())).Append("\"></BASE>").Append(nl);
+                sb.Append(indent).Append("\t\t<BASE Address=\"").Append(Esc(f.Rows[r].Address)).Append("\" SIZE=\"").Append(Esc(size.ToUpperInvariant())).Append("\"></BASE>").Append(nl);
             }
             string other = null;
             if (meta != null) meta.OtherByTag.TryGetValue(tag.ToUpperInvariant(), out other);
@@ -386,10 +386,10 @@ static class EcXml {
         if (f.Ver.Length == 0) throw new Exception("请填写 Ver");
         if (f.Rows.Count == 0) throw new Exception("至少填写一条基地址");
         for (int i = 0; i < f.Rows.Count; i++) {
-            if (f.Rows[i].A.Length == 0) throw new Exception("有 Address 为空");
+            if (f.Rows[i].Address.Length == 0) throw new Exception("有 Address 为空");
             // Tags become element names in MakeEntry.
             if (!Regex.IsMatch(f.RowGroups[i], @"^[A-Za-z0-9_]+$")) throw new Exception("机种标签只能是字母、数字或下划线");
-            string s = f.Rows[i].S;
+            string s = f.Rows[i].Size;
             if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) s = s.Substring(2);
             if (!Regex.IsMatch(s, @"^[0-9A-Fa-f]+$")) throw new Exception("SIZE 需要是十六进制数字，例如 200000");
         }

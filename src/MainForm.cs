@@ -695,8 +695,8 @@ namespace EcBaseTool
             foreach (GroupItem g in e.Groups)
                 foreach (BaseItem b in g.Bases)
                 {
-                    if (!string.Equals(f.Rows[i].A, b.A, StringComparison.Ordinal)) return false;
-                    if (!string.Equals(f.Rows[i].S, b.S, StringComparison.OrdinalIgnoreCase)) return false;
+                    if (!string.Equals(f.Rows[i].Address, b.Address, StringComparison.Ordinal)) return false;
+                    if (!string.Equals(f.Rows[i].Size, b.Size, StringComparison.OrdinalIgnoreCase)) return false;
                     if (!string.Equals(f.RowGroups[i], g.Tag, StringComparison.OrdinalIgnoreCase)) return false;
                     i++;
                 }
@@ -944,7 +944,7 @@ namespace EcBaseTool
             var rows = new List<string[]>();
             foreach (GroupItem g in e.Groups)
                 foreach (BaseItem b in g.Bases)
-                    rows.Add(new[] { b.A, b.S, g.Tag });
+                    rows.Add(new[] { b.Address, b.Size, g.Tag });
             // Rows are filled before ActiveGroup is moved to the entry's first group tag.
             grid.FillRows(rows, grid.ActiveGroup);
             string firstTag = e.Groups.Count > 0 ? e.Groups[0].Tag : "";

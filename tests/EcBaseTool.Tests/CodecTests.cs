@@ -96,8 +96,8 @@ namespace EcBaseTool.Tests
             Assert.Equal(5, e.Attrs.Count);
             Assert.Equal(2, e.Groups.Count);
             Assert.Equal("PS", e.Groups[1].Tag);
-            Assert.Equal("[+1]/10", e.Groups[0].Bases[0].A + "/" + e.Groups[0].Bases[0].S);
-            Assert.Equal("[+2]/20", e.Groups[1].Bases[0].A + "/" + e.Groups[1].Bases[0].S);
+            Assert.Equal("[+1]/10", e.Groups[0].Bases[0].Address + "/" + e.Groups[0].Bases[0].Size);
+            Assert.Equal("[+2]/20", e.Groups[1].Bases[0].Address + "/" + e.Groups[1].Bases[0].Size);
             Assert.Equal("<NOTE/>", e.Groups[1].Other);
             Assert.Equal("\n<!-- c -->\n", e.Extra);
             Assert.Equal(t.IndexOf("  <EMU"), e.Start);
@@ -109,7 +109,7 @@ namespace EcBaseTool.Tests
         {
             var f = new FormData { Check = "0A0B0C0D", Name = "N", Ver = "1" };
             foreach (string[] r in new[] { new[] { "[+1]", "0x1f0000", "ps" }, new[] { "[+2]", "a", "GBA" }, new[] { "[+3]", "b", "ps" } })
-            { f.Rows.Add(new BaseItem { A = r[0], S = r[1] }); f.RowGroups.Add(r[2]); }
+            { f.Rows.Add(new BaseItem { Address = r[0], Size = r[1] }); f.RowGroups.Add(r[2]); }
             var meta = new EntryMeta { Extra = "<!-- c -->\n" };
             meta.UnknownAttrs.Add(new AttrItem { K = "Author", V = "a&b" });
             meta.OtherByTag["PS"] = "<NOTE/>";
@@ -134,7 +134,7 @@ namespace EcBaseTool.Tests
         public void ValidateFormRefuses(string check, string name, string ver, string addr, string size, string tag, string says)
         {
             var f = new FormData { Check = check, Name = name, Ver = ver };
-            if (addr != null) { f.Rows.Add(new BaseItem { A = addr, S = size }); f.RowGroups.Add(tag); }
+            if (addr != null) { f.Rows.Add(new BaseItem { Address = addr, Size = size }); f.RowGroups.Add(tag); }
             Assert.Contains(says, Assert.Throws<Exception>(() => EcXml.ValidateForm(f)).Message);
         }
 
